@@ -1,0 +1,17 @@
+/*
+ * Lists the kinds of block page; None is zero, the enum's default value.
+ */
+using System.Net.Sockets;
+using System.Threading;
+using WebBlocker.Shared;
+
+namespace WebBlocker.Filtering
+{
+    public enum BlockPageKind
+    {
+        None = 0,
+        Block = 1,
+        Timeout = 2,
+        Violation = 3
+    }
+}
