@@ -1,8 +1,8 @@
 /*
  * Holds absolute paths to the static HTML pages shown for blocked, timed-out and rule-breaking
- * requests, maps an access result to one of them, and can check that the files exist. Paths are
- * fixed at construction. The violation page is optional, and when it is absent both Resolve and
- * GetPath fall back to the block page. Existence is checked only by Validate, not by the
+ * requests, maps an access result to one of them, and can check that the files exist and can be
+ * read. Paths are fixed at construction. The violation page is optional, and when it is absent
+ * GetPath falls back to the block page. Existence is checked only by Validate, not by the
  * constructor, so a catalog can be built first and verified later to fail early.
  */
 using System;
@@ -11,7 +11,7 @@ using WebBlocker.Persistence;
 
 namespace WebBlocker.Filtering
 {
-    public sealed class BlockPageCatalog
+    public sealed partial class BlockPageCatalog
     {
         public const string BlockFileName = "block.html";
         public const string TimeoutFileName = "timeout.html";
@@ -59,11 +59,9 @@ namespace WebBlocker.Filtering
         {
             switch (result)
             {
-                case ProxyAccessResult.Timeout: return BlockPageKind.Timeout;
-                // Without a violation page a violation is shown the ordinary block page.
-                case ProxyAccessResult.Violation: return ViolationPagePath != null ? BlockPageKind.Violation : BlockPageKind.Block;
-                case ProxyAccessResult.Blocked:
-                case ProxyAccessResult.NotFound: return BlockPageKind.Block;
+                case ProxyAccessResult.BlockedByTimeLimit: return BlockPageKind.Timeout;
+                case ProxyAccessResult.BlockedByPolicy:
+                case ProxyAccessResult.BlockedByCategory: return BlockPageKind.Block;
                 // Any other result yields None, meaning no page; GetPath throws for None, so
                 // callers check for it first.
                 default: return BlockPageKind.None;
@@ -86,6 +84,9 @@ namespace WebBlocker.Filtering
         private static void EnsureExists(string path, string description)
         {
             if (!File.Exists(path)) { throw new FileNotFoundException("The bundled " + description + " page is missing. Expected a static HTML file at: " + path, path); }
+            // Reading the whole file brings permission or I/O errors to light at validation time
+            // rather than on the first blocked request.
+            File.ReadAllBytes(path);
         }
     }
 }

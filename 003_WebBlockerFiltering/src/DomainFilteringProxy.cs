@@ -337,12 +337,12 @@ namespace WebBlocker.Filtering
             // Result precedence is allowed, then category block, then a denied timed window,
             // otherwise a plain block. For example, a host allowed by the domain rules whose timed
             // category denies access gets ViolationMode, and therefore the violation page.
-            ProxyAccessResult result = isAllowed ? ProxyAccessResult.Allowed : categoryDecision != null ? ProxyAccessResult.CategoryBlocked : access != null && !access.IsAllowed ? ProxyAccessResult.ViolationMode : ProxyAccessResult.Blocked;
+            ProxyAccessResult result = isAllowed ? ProxyAccessResult.AllowedByPolicy : categoryDecision != null ? ProxyAccessResult.BlockedByCategory : access != null && !access.IsAllowed ? ProxyAccessResult.BlockedByTimeLimit : ProxyAccessResult.BlockedByPolicy;
             // The logged rule id is null for category blocks, the timed rule's id for a denied
             // window, and otherwise the matched domain rule's id, if any. timedRule is non-null
             // whenever the result is ViolationMode, because access is only set when a timed rule
             // was found.
-            Guid? observabilityRuleId = categoryDecision != null ? null : result == ProxyAccessResult.ViolationMode ? timedRule.Id : decision.MatchedRule == null ? (Guid?)null : decision.MatchedRule.Id;
+            Guid? observabilityRuleId = categoryDecision != null ? null : result == ProxyAccessResult.BlockedByTimeLimit ? timedRule.Id : decision.MatchedRule == null ? (Guid?)null : decision.MatchedRule.Id;
             try
             {
                 // Logging happens before any response, so blocked and allowed attempts are both
@@ -554,7 +554,7 @@ namespace WebBlocker.Filtering
             catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
             {
                 ReportError(new IOException("The local filtering page file could not be read.", exception));
-                try { _eventStore.UpdateAccessEventResult(eventId, ProxyAccessResult.BlockPageFailed); }
+                try { _eventStore.UpdateAccessEventResult(eventId, ProxyAccessResult.BlockPageFailure); }
                 catch (Exception updateException) when (!(updateException is OutOfMemoryException))
                 {
                     ReportError(new InvalidOperationException("The failed block page could not be recorded.", updateException));

@@ -234,7 +234,7 @@ namespace WebBlocker.Filtering
                                 pfx,
                                 (string)null,
                                 X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.Exportable);
-                        usable.FriendlyName = "ZalvoTo interception for " + host;
+                        if (OperatingSystem.IsWindows()) usable.FriendlyName = "ZalvoTo interception for " + host;
                         // A stale entry that is being replaced is disposed here; the new
                         // certificate is owned by the cache.
                         _leafCertificates.AddOrUpdate(host, usable, (_, old) =>
@@ -289,7 +289,7 @@ namespace WebBlocker.Filtering
                 X509Certificate2 authority = request.CreateSelfSigned(
                     DateTimeOffset.UtcNow.AddDays(-1D),
                     DateTimeOffset.UtcNow.AddYears(5));
-                authority.FriendlyName = "ZalvoTo Local CA";
+                if (OperatingSystem.IsWindows()) authority.FriendlyName = "ZalvoTo Local CA";
                 // Exported without a password to match the passwordless load above; the file
                 // therefore holds the private key.
                 File.WriteAllBytes(path, authority.Export(X509ContentType.Pfx));
