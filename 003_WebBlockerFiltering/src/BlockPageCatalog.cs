@@ -2,7 +2,7 @@
  * Holds absolute paths to the static HTML pages shown for blocked, timed-out and rule-breaking
  * requests, maps an access result to one of them, and can check that the files exist and can be
  * read. Paths are fixed at construction. The violation page is optional, and when it is absent
- * GetPath falls back to the block page. Existence is checked only by Validate, not by the
+ * both Resolve and GetPath fall back to the block page. Existence is checked only by Validate, not by the
  * constructor, so a catalog can be built first and verified later to fail early.
  */
 using System;
@@ -59,7 +59,8 @@ namespace WebBlocker.Filtering
         {
             switch (result)
             {
-                case ProxyAccessResult.BlockedByTimeLimit: return BlockPageKind.Timeout;
+                // Without a violation page a time-limit block is shown the ordinary block page.
+                case ProxyAccessResult.BlockedByTimeLimit: return ViolationPagePath != null ? BlockPageKind.Violation : BlockPageKind.Block;
                 case ProxyAccessResult.BlockedByPolicy:
                 case ProxyAccessResult.BlockedByCategory: return BlockPageKind.Block;
                 // Any other result yields None, meaning no page; GetPath throws for None, so

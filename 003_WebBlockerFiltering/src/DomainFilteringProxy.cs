@@ -336,11 +336,11 @@ namespace WebBlocker.Filtering
             bool isAllowed = categoryDecision == null && decision.IsAllowed && (access == null || access.IsAllowed);
             // Result precedence is allowed, then category block, then a denied timed window,
             // otherwise a plain block. For example, a host allowed by the domain rules whose timed
-            // category denies access gets ViolationMode, and therefore the violation page.
+            // category denies access gets BlockedByTimeLimit, and therefore the violation page.
             ProxyAccessResult result = isAllowed ? ProxyAccessResult.AllowedByPolicy : categoryDecision != null ? ProxyAccessResult.BlockedByCategory : access != null && !access.IsAllowed ? ProxyAccessResult.BlockedByTimeLimit : ProxyAccessResult.BlockedByPolicy;
             // The logged rule id is null for category blocks, the timed rule's id for a denied
             // window, and otherwise the matched domain rule's id, if any. timedRule is non-null
-            // whenever the result is ViolationMode, because access is only set when a timed rule
+            // whenever the result is BlockedByTimeLimit, because access is only set when a timed rule
             // was found.
             Guid? observabilityRuleId = categoryDecision != null ? null : result == ProxyAccessResult.BlockedByTimeLimit ? timedRule.Id : decision.MatchedRule == null ? (Guid?)null : decision.MatchedRule.Id;
             try
