@@ -17,7 +17,7 @@ namespace WebBlocker.Proxy
     {
         public static int Main(string[] args)
         {
-            string dataDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WebBlocker");
+            string dataDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "WebBlocker");
             int port = 0;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
