@@ -5,7 +5,7 @@ using System.Text;
 
 namespace WebBlocker.Tests;
 
-/// <summary>Temporary folders, a one-answer upstream web server, the started proxy program and an HttpClient through it.</summary>
+/// <summary>Temporary folders, a one-answer upstream web server, the started proxy program and LAN agent stand-in, and an HttpClient through the proxy.</summary>
 internal static class TestSupport
 {
     public static string NewTempDirectory()
@@ -64,6 +64,21 @@ internal static class TestSupport
         do line = process.StandardOutput.ReadLine() ?? throw new InvalidOperationException(process.StandardError.ReadToEnd());
         while (!line.StartsWith("Proxy listening"));
         return (process, int.Parse(line.Substring(line.LastIndexOf(':') + 1)));
+    }
+
+    /// <summary>Starts the LAN agent stand-in on a free loopback port over the given data folder and reads its printed code and fingerprint.</summary>
+    public static (Process Process, int Port, string Code, string Fingerprint) StartLanAgent(string dataDirectory)
+    {
+        ProcessStartInfo start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "LanAgent.dll") + " --port 0 --data-dir \"" + dataDirectory + "\"")
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        Process process = Process.Start(start)!;
+        string[] lines = new string[3];
+        for (int i = 0; i < lines.Length; i++)
+            lines[i] = process.StandardOutput.ReadLine() ?? throw new InvalidOperationException(process.StandardError.ReadToEnd());
+        return (process, int.Parse(lines[2].Substring(lines[2].LastIndexOf(':') + 1)), lines[0].Substring("Pairing code: ".Length), lines[1].Substring("Fingerprint: ".Length));
     }
 
     public static string DataDirectory(string home) => Path.Combine(home, ".local", "share", "WebBlocker");
