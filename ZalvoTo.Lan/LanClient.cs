@@ -20,7 +20,7 @@ public static class LanClient
 
     public static PairResponse Pair(string address, int port, string code, DeviceIdentity identity, string machineName)
     {
-        var (answer, thumbprint) = Send(address.Trim(), port, identity, null, new { op = "pair", code, name = machineName }, PairTimeout);
+        var (answer, thumbprint) = SendAsync(address.Trim(), port, identity, null, new { op = "pair", code, name = machineName }, PairTimeout).GetAwaiter().GetResult();
         var response = answer.Deserialize<PairResponse>(JsonOptions)!;
         response.Thumbprint = thumbprint;
         response.Fingerprint = DeviceIdentity.FingerprintOf(thumbprint);
@@ -43,12 +43,9 @@ public static class LanClient
     public static void Unpair(PairedDevice device, DeviceIdentity identity, TimeSpan timeout) =>
         Send(device, identity, new { op = "unpair" }, timeout);
 
+    /// <summary>Sends one request; a device whose certificate differs from the paired thumbprint fails the TLS handshake.</summary>
     private static JsonElement Send(PairedDevice device, DeviceIdentity identity, object request, TimeSpan timeout) =>
-        Send(device.Address, device.Port, identity, device.Thumbprint, request, timeout).Answer;
-
-    /// <summary>Sends one request; a device whose certificate differs from pinnedThumbprint fails the TLS handshake.</summary>
-    private static (JsonElement Answer, string Thumbprint) Send(string address, int port, DeviceIdentity identity, string? pinnedThumbprint, object request, TimeSpan timeout)
-        => SendAsync(address, port, identity, pinnedThumbprint, request, timeout).GetAwaiter().GetResult();
+        SendAsync(device.Address, device.Port, identity, device.Thumbprint, request, timeout).GetAwaiter().GetResult().Answer;
 
     private static async Task<(JsonElement Answer, string Thumbprint)> SendAsync(string address, int port, DeviceIdentity identity, string? pinnedThumbprint, object request, TimeSpan timeout)
     {
