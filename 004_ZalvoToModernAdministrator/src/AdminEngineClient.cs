@@ -123,6 +123,63 @@ public sealed class AdminEngineClient
         return events.Select(item => ToRow(item.OccurredAtUtc, item.Domain, item.Method, item.Result)).ToList();
     }
 
+    /// <summary>
+    /// Reads a Markdown category list: each heading names a category, and each "- " or "* " item
+    /// under it is one of its domains (a pasted URL works too); "*." before a domain also covers
+    /// its subdomains. Other lines are ignored. A bad item adds an error naming its line and is
+    /// skipped. A domain listed again with the same mark is counted in Duplicates and kept once,
+    /// as the policy holds each such rule once. Only headings with a domain become categories.
+    /// </summary>
+    public Task<CategoryParseResult> ParseCategoriesAsync(string path) => Task.Run(() =>
+    {
+        var result = new CategoryParseResult();
+        var seen = new HashSet<string>();
+        string? heading = null;
+        var lineNumber = 0;
+        foreach (var line in File.ReadLines(path).Select(text => text.Trim()))
+        {
+            lineNumber++;
+            if (line.StartsWith('#'))
+            {
+                heading = line.TrimStart('#').Trim();
+                continue;
+            }
+            if (!line.StartsWith("- ") && !line.StartsWith("* "))
+                continue;
+            var entry = line[2..].Trim();
+            var includeSubdomains = entry.StartsWith("*.");
+            string domain;
+            try
+            {
+                domain = DomainName.Normalize(includeSubdomains ? entry[2..] : entry);
+            }
+            catch (ArgumentException)
+            {
+                result.Errors.Add($"第 {lineNumber} 行：无法识别的域名“{entry}”");
+                continue;
+            }
+            if (heading == null)
+            {
+                result.Errors.Add($"第 {lineNumber} 行：“{entry}”不在任何类别标题之下");
+                continue;
+            }
+            if (!seen.Add(domain + "|" + includeSubdomains))
+            {
+                result.Duplicates++;
+                continue;
+            }
+            var category = result.Categories.Find(item => string.Equals(item.Name, heading, StringComparison.OrdinalIgnoreCase));
+            if (category == null)
+            {
+                category = new AdminCategory { Name = heading, SourceName = Path.GetFileName(path) };
+                result.Categories.Add(category);
+            }
+            category.RuleCount++;
+            result.Rules.Add(new AdminCategoryRule { Domain = domain, IncludeSubdomains = includeSubdomains, Category = category.Name, Enabled = true });
+        }
+        return result;
+    });
+
     /// <summary>The policy document a device receives on push.</summary>
     public static string BuildPolicyJson(AdminPolicy policy) => JsonSerializer.Serialize(new
     {

@@ -108,4 +108,56 @@ public class AdministratorTests
         Assert.Equal(("分类拦截", "已允许"), (rows[0].ResultText, rows[1].ResultText));
         Assert.Empty(await client.GetRemoteEventsAsync("phone", 10));
     }
+
+    [Fact]
+    public async Task Categories_ImportedFromMarkdown_SaveWithEnabledState_AndTheProxyBlocksTheEnabledOne()
+    {
+        string home = TestSupport.NewTempDirectory();
+        (Process process, int port) = TestSupport.StartProxyProgram(home);
+        try
+        {
+            AdminEngineClient client = new AdminEngineClient(Path.Combine(TestSupport.DataDirectory(home), "proxy.db"));
+            CategoryParseResult result = await client.ParseCategoriesAsync(Path.Combine(AppContext.BaseDirectory, "categories.md"));
+            Assert.Equal(new[] { "games.test", "play.test", "news.test" }, result.Rules.Select(rule => rule.Domain));
+            Assert.Equal(new[] { false, true, false }, result.Rules.Select(rule => rule.IncludeSubdomains));
+            Assert.Equal(1, result.Duplicates);
+            Assert.StartsWith("第 10 行", Assert.Single(result.Errors));
+
+            // As MainWindow.ImportCategories_Click does, then the administrator turns Games on.
+            AdminPolicy policy = await client.GetPolicyAsync();
+            policy.Categories.Clear();
+            policy.CategoryRules.Clear();
+            policy.Categories.AddRange(result.Categories);
+            policy.CategoryRules.AddRange(result.Rules);
+            policy.Categories[0].Enabled = true;
+            await client.SavePolicyAsync(policy);
+
+            AdminPolicy saved = await client.GetPolicyAsync();
+            Assert.Equal(new[] { ("Games", "categories.md", 2, true), ("News", "categories.md", 1, false) },
+                saved.Categories.Select(category => (category.Name, category.SourceName, category.RuleCount, category.Enabled)));
+            await Task.Delay(1200);
+            using HttpClient http = TestSupport.ClientThrough(port);
+            HttpResponseMessage response = await http.GetAsync("http://www.play.test/");
+            Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+            Assert.Contains("This site is blocked", await response.Content.ReadAsStringAsync());
+        }
+        finally { process.Kill(); process.WaitForExit(); }
+    }
+
+    [Fact]
+    public async Task Categories_ItemBeforeAnyHeadingIsAnError_AndADomainInTwoCategoriesIsKeptOnce()
+    {
+        string path = Path.Combine(TestSupport.NewTempDirectory(), "lists.md");
+        File.WriteAllLines(path, new[] { "- early.test", "# Title", "", "## Games", "- Games.test", "## Video", "- games.test", "- video.test" });
+        AdminEngineClient client = NewClient();
+        CategoryParseResult result = await client.ParseCategoriesAsync(path);
+
+        Assert.StartsWith("第 1 行", Assert.Single(result.Errors));
+        Assert.Equal(1, result.Duplicates);
+        Assert.Equal(new[] { ("Games", 1), ("Video", 1) }, result.Categories.Select(category => (category.Name, category.RuleCount)));
+        AdminPolicy policy = await client.GetPolicyAsync();
+        policy.Categories.AddRange(result.Categories);
+        policy.CategoryRules.AddRange(result.Rules);
+        Assert.Equal(1, await client.SavePolicyAsync(policy));
+    }
 }
