@@ -115,13 +115,15 @@ namespace WebBlocker.Filtering
         /// Reloads the policy from the event store no more than once per second. The deadline is
         /// checked without the lock first, then again inside it, so concurrent handlers perform a
         /// single load. Because the deadline moves before loading, a failing load is also retried
-        /// at most once a second, and the current policy stays in force meanwhile.
+        /// at most once a second, and the current policy stays in force meanwhile; each failure is
+        /// reported.
         /// </summary>
         private void RefreshPolicyIfChanged()
         {
             DateTime now = DateTime.UtcNow;
             if (now < _nextPolicyRefreshUtc) return;
             long changedVersion = 0;
+            Exception loadError = null;
             lock (_policySync)
             {
                 if (now < _nextPolicyRefreshUtc) return;
@@ -140,10 +142,12 @@ namespace WebBlocker.Filtering
                 }
                 catch (Exception exception) when (!(exception is OutOfMemoryException))
                 {
+                    loadError = exception;
                 }
             }
-            // The event is raised outside the lock, so a slow subscriber cannot stop other
-            // handlers from reading the policy.
+            // The error and the event are raised outside the lock, so a slow subscriber cannot
+            // stop other handlers from reading the policy.
+            if (loadError != null) ReportError(new InvalidOperationException("The saved policy could not be loaded.", loadError));
             EventHandler<PolicyChangedEventArgs> handler = PolicyChanged;
             if (changedVersion != 0 && handler != null) handler(this, new PolicyChangedEventArgs(changedVersion));
         }

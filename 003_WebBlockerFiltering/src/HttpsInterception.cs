@@ -216,9 +216,11 @@ namespace WebBlocker.Filtering
                     // Use a canonical UTC range. Some validators reject a
                     // local-offset X509 notBefore even when it is otherwise valid.
                     DateTimeOffset notBefore = DateTimeOffset.UtcNow.AddDays(-1D);
-                    // Validity runs from one day back to three months ahead, and the one-day reuse
-                    // margin above decides when a replacement is made.
+                    // Validity runs from one day back to three months ahead, but never past the
+                    // authority's own end, and the one-day reuse margin above decides when a
+                    // replacement is made.
                     DateTimeOffset notAfter = DateTimeOffset.UtcNow.AddMonths(3);
+                    if (notAfter > authority.NotAfter) notAfter = authority.NotAfter;
                     // Create returns a certificate without a private key, and CopyWithPrivateKey
                     // attaches rsa. Both temporaries are disposed when the block ends, so only the
                     // reimported copy leaves this method.
@@ -249,9 +251,10 @@ namespace WebBlocker.Filtering
         }
 
         /// <summary>
-        /// Returns the cached authority; otherwise loads the PFX from the data directory; otherwise
-        /// creates a new authority and saves it. It takes no lock itself, and both callers hold
-        /// _authoritySync, so concurrent first use produces only one file.
+        /// Returns the cached authority; otherwise loads the PFX from the data directory while it has
+        /// more than three months left; otherwise creates a new authority and saves it in its place.
+        /// It takes no lock itself, and both callers hold _authoritySync, so concurrent first use
+        /// produces only one file.
         /// </summary>
         private X509Certificate2 LoadOrCreateAuthority()
         {
@@ -261,14 +264,20 @@ namespace WebBlocker.Filtering
             Directory.CreateDirectory(_dataDirectory);
             string path = Path.Combine(_dataDirectory, AuthorityFileName);
             // An existing file is reused across runs, so the root installed earlier still matches.
-            // It is read with no password, and its key is kept persisted and exportable.
+            // It is read with no password, and its key is kept persisted and exportable. One that
+            // could no longer sign a three-month leaf is renewed below.
             if (File.Exists(path))
             {
-                _authority = new X509Certificate2(
+                X509Certificate2 saved = new X509Certificate2(
                     path,
                     (string)null,
                     X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
-                return _authority;
+                if (saved.NotAfter > DateTime.Now.AddMonths(3))
+                {
+                    _authority = saved;
+                    return _authority;
+                }
+                saved.Dispose();
             }
 
             using (RSA rsa = RSA.Create(2048))
@@ -291,8 +300,13 @@ namespace WebBlocker.Filtering
                     DateTimeOffset.UtcNow.AddYears(5));
                 if (OperatingSystem.IsWindows()) authority.FriendlyName = "ZalvoTo Local CA";
                 // Exported without a password to match the passwordless load above; the file
-                // therefore holds the private key.
-                File.WriteAllBytes(path, authority.Export(X509ContentType.Pfx));
+                // therefore holds the private key and, outside Windows, is created readable by the
+                // current user only. A renewed file is deleted first so that the new one gets that mode.
+                File.Delete(path);
+                FileStreamOptions options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+                if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+                using (FileStream file = new FileStream(path, options))
+                    file.Write(authority.Export(X509ContentType.Pfx));
                 _authority = authority;
                 return authority;
             }

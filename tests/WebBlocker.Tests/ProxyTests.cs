@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using WebBlocker.Filtering;
 using WebBlocker.Persistence;
 using WebBlocker.Shared;
@@ -12,9 +14,10 @@ public class ProxyTests
     private static AccessPolicy BlockListOf(string domain) =>
         new AccessPolicy(AccessMode.BlockList, new[] { new DomainRule(Guid.NewGuid(), domain, false, true) });
 
-    private static async Task WithProgram(Func<string, int, Task> body)
+    private static async Task WithProgram(Func<string, int, Task> body, Action<string>? prepareDataDirectory = null)
     {
         string home = TestSupport.NewTempDirectory();
+        prepareDataDirectory?.Invoke(TestSupport.DataDirectory(home));
         (Process process, int port) = TestSupport.StartProxyProgram(home);
         try { await body(home, port); }
         finally { process.Kill(); process.WaitForExit(); }
@@ -67,6 +70,28 @@ public class ProxyTests
         Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
         Assert.Contains("This site is blocked", await response.Content.ReadAsStringAsync());
         Assert.Contains("ZalvoTo Local CA", issuer);
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(Path.Combine(TestSupport.DataDirectory(home), "https-ca.pfx")));
+    });
+
+    [Fact]
+    public Task Program_RenewsAnAuthorityNearItsEnd_AndServesTheHttpsBlockPage() => WithProgram(async (home, port) =>
+    {
+        using HttpClient client = TestSupport.ClientThrough(port);
+        HttpResponseMessage response = await client.GetAsync("https://secure.test/");
+        Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+        string path = Path.Combine(TestSupport.DataDirectory(home), "https-ca.pfx");
+        using X509Certificate2 renewed = X509CertificateLoader.LoadPkcs12FromFile(path, null);
+        Assert.True(renewed.NotAfter > DateTime.Now.AddYears(4));
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(path));
+    }, data =>
+    {
+        Directory.CreateDirectory(data);
+        new AccessEventStore(Path.Combine(data, "proxy.db")).SavePolicy(BlockListOf("secure.test"));
+        using RSA rsa = RSA.Create(2048);
+        CertificateRequest request = new CertificateRequest("CN=ZalvoTo Local CA, O=ZalvoTo", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        using X509Certificate2 old = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddYears(-5), DateTimeOffset.UtcNow.AddMonths(1));
+        File.WriteAllBytes(Path.Combine(data, "https-ca.pfx"), old.Export(X509ContentType.Pfx));
     });
 
     [Fact]
