@@ -31,7 +31,9 @@ namespace WebBlocker.Shared
                 result = result.Substring(2);
             }
 
-            int userInfoIndex = result.LastIndexOf('@');
+            // User info ends at the last '@' before the path, query or fragment; an '@' after them is not part of the host.
+            int authorityEnd = result.IndexOfAny(new[] { '/', '?', '#' });
+            int userInfoIndex = authorityEnd >= 0 ? result.LastIndexOf('@', authorityEnd) : result.LastIndexOf('@');
             if (userInfoIndex >= 0)
             {
                 result = result.Substring(userInfoIndex + 1);
