@@ -115,11 +115,12 @@ public sealed partial class MainWindow : Window
         _heartbeatTimer.Tick += (_, _) => WriteHeartbeat();
         _heartbeatTimer.Start();
         WriteHeartbeat();
-        // On close, the heartbeat timer stops, the device link is disposed and the heartbeat file
-        // is deleted. Any delete error is ignored, so closing never fails on it.
+        // On close, the heartbeat and status timers stop, the device link is disposed and the
+        // heartbeat file is deleted. Any delete error is ignored, so closing never fails on it.
         Closed += (_, _) =>
         {
             _heartbeatTimer.Stop();
+            _infoBarTimer.Stop();
             _deviceLink.Dispose();
             try { File.Delete(HeartbeatPath); } catch (Exception) { }
         };
@@ -1205,11 +1206,15 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Sets the severity and message only; the bar's open state is left as it is.
+    /// Sets the severity and message, reopens the bar (the user may have closed it) and restarts
+    /// the five-second hide timer.
     /// </summary>
     private void SetInfoBar(InfoBarSeverity severity, string message)
     {
         StatusBar.Severity = severity;
         StatusBar.Message = message;
+        StatusBar.IsOpen = true;
+        _infoBarTimer.Stop();
+        _infoBarTimer.Start();
     }
 }
