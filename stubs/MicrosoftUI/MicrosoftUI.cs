@@ -1,7 +1,7 @@
 /*
  * Stand-in for the few WinUI 3 types (Microsoft.UI / Windows.UI) that the administrator's logic
  * classes touch, so that they compile and run on Linux for the tests. It is not WinUI: a brush here
- * only remembers its colour. The Windows build of 004 uses the real Windows App SDK instead.
+ * only remembers its colour. The Windows build of the administrator uses the real Windows App SDK instead.
  */
 namespace Windows.UI
 {

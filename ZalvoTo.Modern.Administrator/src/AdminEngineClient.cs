@@ -1,8 +1,8 @@
 /*
- * The administrator's access to the local database: 002's AccessEventStore on proxy.db does the
- * work, and this client converts between it and the Admin* rows that MainWindow binds. The store is
- * synchronous, so each call runs it on the thread pool; rows that carry a brush are built after the
- * await, on the caller's (UI) thread.
+ * The administrator's access to the local database: WebBlocker.Persistence's AccessEventStore on
+ * proxy.db does the work, and this client converts between it and the Admin* rows that MainWindow
+ * binds. The store is synchronous, so each call runs it on the thread pool; rows that carry a brush
+ * are built after the await, on the caller's (UI) thread.
  */
 using System.Globalization;
 using System.Text.Json;
