@@ -87,7 +87,7 @@ namespace WebBlocker.Filtering
             _policyVersion = policyVersion;
             _dnsResolver = dnsResolver ?? new SystemProxyDnsResolver();
             _httpsInterceptor = httpsInterceptor;
-            _pageCatalog = pageCatalog ?? new BlockPageCatalog(blockedPagePath ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "block.html"), timeoutPagePath ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "timeout.html"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "violation.html"));
+            _pageCatalog = pageCatalog ?? new BlockPageCatalog(blockedPagePath ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, BlockPageCatalog.BlockFileName), timeoutPagePath ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, BlockPageCatalog.TimeoutFileName), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, BlockPageCatalog.ViolationFileName));
             // The local clock drives timed-access authorization and the remaining-time calculation
             // for allowed timed requests.
             _localClock = localClock ?? (() => DateTime.Now);
@@ -471,7 +471,7 @@ namespace WebBlocker.Filtering
         private async Task<TcpClient> ConnectUpstreamAsync(string host, int port, CancellationToken cancellationToken)
         {
             IPAddress[] addresses = await _dnsResolver.ResolveAsync(host, cancellationToken).ConfigureAwait(false);
-            if (addresses == null || addresses.Length == 0) throw new SocketException(11001);
+            if (addresses == null || addresses.Length == 0) throw new SocketException((int)SocketError.HostNotFound);
 
             Exception lastException = null;
             foreach (IPAddress address in addresses)
@@ -515,7 +515,7 @@ namespace WebBlocker.Filtering
                     lastException = exception;
                 }
             }
-            throw lastException ?? new SocketException(10065);
+            throw lastException ?? new SocketException((int)SocketError.HostUnreachable);
         }
 
         /// <summary>

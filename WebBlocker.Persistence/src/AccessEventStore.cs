@@ -1904,7 +1904,7 @@ namespace WebBlocker.Persistence
         {
             if (onlyBlocked)
             {
-                AddParameter(command, "@allowedResult", 0);
+                AddParameter(command, "@allowedResult", (int)ProxyAccessResult.AllowedByPolicy);
             }
             if (!string.IsNullOrEmpty(normalizedSearch))
             {
