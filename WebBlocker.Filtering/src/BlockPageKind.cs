@@ -1,10 +1,6 @@
 /*
  * Lists the kinds of block page; None is zero, the enum's default value.
  */
-using System.Net.Sockets;
-using System.Threading;
-using WebBlocker.Shared;
-
 namespace WebBlocker.Filtering
 {
     public enum BlockPageKind

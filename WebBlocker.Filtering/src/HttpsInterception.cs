@@ -116,7 +116,7 @@ namespace WebBlocker.Filtering
             NetworkStream stream = client.GetStream();
             // The tunnel reply goes out in clear text before the handshake, because the browser
             // starts TLS only after reading it.
-            byte[] established = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection Established\r\n\r\n");
+            byte[] established = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection Established\r\n\r\n");
             await stream.WriteAsync(established, 0, established.Length, cancellationToken).ConfigureAwait(false);
             await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
 
@@ -144,7 +144,7 @@ namespace WebBlocker.Filtering
                 string headers = string.Format(
                     "HTTP/1.1 403 Forbidden\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: {0}\r\nConnection: close\r\nCache-Control: no-store\r\n\r\n",
                     page.Length);
-                byte[] headerBytes = System.Text.Encoding.ASCII.GetBytes(headers);
+                byte[] headerBytes = Encoding.ASCII.GetBytes(headers);
                 await ssl.WriteAsync(headerBytes, 0, headerBytes.Length, cancellationToken).ConfigureAwait(false);
                 await ssl.WriteAsync(page, 0, page.Length, cancellationToken).ConfigureAwait(false);
                 await ssl.FlushAsync(cancellationToken).ConfigureAwait(false);

@@ -96,7 +96,7 @@ public sealed class DeviceLinkService
                 var occurredAt = DeviceStore.ParseUtc(item.OccurredAtUtc, DateTime.MinValue);
                 if (occurredAt > newest) newest = occurredAt;
             }
-            imported += (int)await _client.ImportRemoteEventsAsync(
+            imported += await _client.ImportRemoteEventsAsync(
                 device.DeviceId,
                 BuildEventsJson(items)).ConfigureAwait(false);
             if (newest > since)

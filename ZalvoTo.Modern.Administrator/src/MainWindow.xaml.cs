@@ -466,7 +466,7 @@ public sealed partial class MainWindow : Window
     /// Adds a daily-limit category whose name must be unique in the policy, compared ignoring case,
     /// so Games and games count as the same name.
     /// </summary>
-    private async void AddTimedCategory_Click(object sender, RoutedEventArgs e)
+    private void AddTimedCategory_Click(object sender, RoutedEventArgs e)
     {
         var name = TimedNameBox.Text?.Trim();
         if (string.IsNullOrWhiteSpace(name))
@@ -487,7 +487,6 @@ public sealed partial class MainWindow : Window
         TimedNameBox.Text = string.Empty;
         RefreshTimedLists();
         MarkDirty();
-        await Task.CompletedTask;
     }
 
     /// <summary>
@@ -809,7 +808,7 @@ public sealed partial class MainWindow : Window
         try
         {
             SetInfoBar(InfoBarSeverity.Informational, $"正在同步「{row.Name}」的访问日志…");
-            var imported = await Task.Run(async () => await _deviceLink.SyncEventsAsync(row.Device));
+            var imported = await Task.Run(() => _deviceLink.SyncEventsAsync(row.Device));
             await RefreshDevicesAsync();
             SetInfoBar(InfoBarSeverity.Success, $"已同步 {imported} 条新事件（重复事件会被忽略）。");
         }
