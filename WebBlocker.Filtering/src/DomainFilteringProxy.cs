@@ -346,12 +346,12 @@ namespace WebBlocker.Filtering
             // window, and otherwise the matched domain rule's id, if any. timedRule is non-null
             // whenever the result is BlockedByTimeLimit, because access is only set when a timed rule
             // was found.
-            Guid? observabilityRuleId = categoryDecision != null ? null : result == ProxyAccessResult.BlockedByTimeLimit ? timedRule.Id : decision.MatchedRule == null ? (Guid?)null : decision.MatchedRule.Id;
+            Guid? loggedRuleId = categoryDecision != null ? null : result == ProxyAccessResult.BlockedByTimeLimit ? timedRule.Id : decision.MatchedRule == null ? (Guid?)null : decision.MatchedRule.Id;
             try
             {
                 // Logging happens before any response, so blocked and allowed attempts are both
                 // recorded; a failure to record is reported but does not stop the request.
-                _eventStore.RecordAccessEvent(new ProxyAccessEvent(eventId, DateTime.UtcNow, request.Host, request.Method, result, observabilityRuleId, policyVersion, request.RequestedUrl, request.Port));
+                _eventStore.RecordAccessEvent(new ProxyAccessEvent(eventId, DateTime.UtcNow, request.Host, request.Method, result, loggedRuleId, policyVersion, request.RequestedUrl, request.Port));
             }
             catch (Exception exception) when (!(exception is OutOfMemoryException))
             {
@@ -548,7 +548,7 @@ namespace WebBlocker.Filtering
 
         /// <summary>
         /// The page is read from disk on every block, so edits to the file apply without a restart.
-        /// If it cannot be read, the stored event is changed to BlockPageFailed and the client gets
+        /// If it cannot be read, the stored event is changed to BlockPageFailure and the client gets
         /// a 503.
         /// </summary>
         private async Task WriteBlockedPageAsync(NetworkStream stream, Guid eventId, string pagePath, CancellationToken cancellationToken)
